@@ -244,7 +244,6 @@ namespace Mdde2AceWin
             AddToLog($"The file {(info.Type == ExcelFileType.DDE ? "" : "does not ")}contains M2k DDE expersion!", true);
             AddToLog($"The file {(info.Macro ? "" : "does not ")}contains Macros!", true);
             AddToLog($"The file {(info.Type == ExcelFileType.Trade1RTD ? "" : "does not ")}contains Trade1 RTD expersion!", true);
-            AddToLog($"The file {(info.Macro ? "" : "does not ")}contains Macros!", true);
 
             if (isCheckOnly)
                 return; // only chek file
