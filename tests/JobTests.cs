@@ -37,7 +37,7 @@ namespace Mdde2AceWin.Tests
             return Path.Combine(m_Dir, name);
         }
 
-        /// <summary> Each cell's formula and whether it keeps a cached value, as "formula|v". </summary>
+        /// <summary> The cell's formula, with "|v" when it keeps a cached value. </summary>
         static string Cell(string file, string sheet, string cellRef)
         {
             using (var doc = SpreadsheetDocument.Open(file, false))
