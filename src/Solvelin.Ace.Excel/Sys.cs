@@ -19,7 +19,7 @@ namespace Solvelin.Ace.Excel
         static readonly Regex ExternalDde = new Regex(@"\[(\d+)\]!" + Part);
 
         /// <summary> An RTD call whose server name starts with Trade1. </summary>
-        static readonly Regex Trade1Rtd = new Regex(@"\bRTD\s*\(\s*""\s*Trade1", RegexOptions.IgnoreCase);
+        static readonly Regex Trade1Rtd = new Regex(@"\bRTD\s*\(\s*""Trade1", RegexOptions.IgnoreCase);
 
         /// <summary>
         /// dir\Book.xlsx with postfix -ToAce gives dir\Book-ToAce.xlsx.
