@@ -200,8 +200,8 @@ namespace Mdde2AceWin
                 }
                 catch (Exception r)
                 {
-                    // An exception leaves the file out of both counts, so ok plus failed can be
-                    // less than files.Count.
+                    // An exception counts the file as failed.
+                    failed++;
                     AddToLog($"failed to convert file {file}: {r.Message}");
                 }
             }
@@ -306,7 +306,7 @@ namespace Mdde2AceWin
                 s = $"Finish successfully. output file {outfile}.";
             }
             AddToLog(s);
-            SetStatus(s);
+            SetStatus(s, err != null);
         }
 
         /// <summary>

@@ -98,6 +98,9 @@ namespace Mdde2AceWin.Tests
             Assert.Equal("M2K|DATA!'1081124,BID'|v", Cell(outFile, "Other", "B2"));
             Assert.Contains("Prices!B2: M2K|DATA!'1081124,BID'*2 -> RTD(\"Ace.Rtd\",,\"DATA\",\"1081124,BID\")*2",
                 File.ReadAllText(In("Book-ToAce.log")));
+
+            using (var f = Run("-do", "-sheet", "Nope", book))
+                Assert.Equal(System.Drawing.Color.Red, f.Controls.Find("m_TotalText", true)[0].ForeColor);
         }
 
         [Fact]
